@@ -6,11 +6,10 @@ const fs = require('fs');
 const os = require('os');
 const crypto = require('crypto');
 
+// The launcher puts the command first and --out "<file>" last.
 const args = process.argv.slice(2);
-const o = args.indexOf('--out');
-const outFile = o >= 0 ? args[o + 1] : null;
-const rest = o >= 0 ? args.slice(0, o).concat(args.slice(o + 2)) : args;
-const command = rest[0] || '';
+const command = args[0];
+const outFile = args[args.indexOf('--out') + 1];
 
 // 本机申请码：主机名、CPU 型号和网卡 MAC 的摘要，同一台电脑每次都一样
 function requestCode() {
@@ -39,5 +38,4 @@ if (command === 'status') {
 }
 
 const text = Object.keys(result).map((k) => k + '=' + result[k]).join('\n') + '\n';
-if (outFile) fs.writeFileSync(outFile, text, 'utf8');
-else process.stdout.write(text);
+fs.writeFileSync(outFile, text, 'utf8');

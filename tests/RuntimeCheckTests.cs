@@ -10,7 +10,7 @@ using Xunit;
 /// </summary>
 public class RuntimeCheckTests {
     // Smallest PE header: MZ, the PE offset at 0x3c, then "PE\0\0" and the machine type.
-    internal static byte[] Pe(ushort machine) {
+    static byte[] Pe(ushort machine) {
         byte[] b = new byte[0x46];
         b[0] = 0x4D; b[1] = 0x5A;
         b[0x3c] = 0x40;
