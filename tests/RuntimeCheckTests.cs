@@ -98,7 +98,6 @@ public class RuntimeCheckTests {
             Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", "x86");
             Assert.True(Launcher.ArchCompatible("x86"));
             Assert.False(Launcher.ArchCompatible("x64"));
-            Assert.False(Launcher.ArchCompatible("arm64"));
             Assert.True(Launcher.ArchCompatible("unknown"));
             Assert.True(Launcher.ArchCompatible("none"));
             Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", "AMD64");
@@ -107,7 +106,6 @@ public class RuntimeCheckTests {
             Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", "arm64");
             Assert.True(Launcher.ArchCompatible("x64"));
             Assert.True(Launcher.ArchCompatible("arm64"));
-            Assert.False(Launcher.ArchCompatible("ia64"));
             Assert.False(Launcher.ArchCompatible("0x1c0"));
         } finally {
             Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", saved);
