@@ -11,6 +11,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -241,25 +242,26 @@ class Launcher {
             psi.WorkingDirectory = Dir();
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;     // 不弹 CMD 黑窗，全部在本窗口里显示
-            Process p = Process.Start(psi);
-            // Blocks until the child exits. When called from the activation dialog, the UI thread
-            // waits too, under a busy cursor.
-            p.WaitForExit();
-            if (File.Exists(outFile)) {
-                // Each line is split at its first '=', so "message=a=b" gives key "message" and
-                // value "a=b". Lines with no '=' or a leading '=' are skipped, and a repeated key
-                // keeps its last value.
-                foreach (string raw in File.ReadAllLines(outFile, Encoding.UTF8)) {
-                    string l = raw.Trim();
-                    int k = l.IndexOf('=');
-                    if (k > 0) d[l.Substring(0, k).Trim()] = l.Substring(k + 1).Trim();
+            using (Process p = Process.Start(psi)) {
+                // Blocks until the child exits. When called from the activation dialog, the UI thread
+                // waits too, under a busy cursor.
+                p.WaitForExit();
+                if (File.Exists(outFile)) {
+                    // Each line is split at its first '=', so "message=a=b" gives key "message" and
+                    // value "a=b". Lines with no '=' or a leading '=' are skipped, and a repeated key
+                    // keeps its last value.
+                    foreach (string raw in File.ReadAllLines(outFile, Encoding.UTF8)) {
+                        string l = raw.Trim();
+                        int k = l.IndexOf('=');
+                        if (k > 0) d[l.Substring(0, k).Trim()] = l.Substring(k + 1).Trim();
+                    }
                 }
-            }
-            // Every returned dictionary has a status. A run that wrote no status line becomes
-            // "error", with the exit code and file path in the message.
-            if (!d.ContainsKey("status")) {
-                d["status"] = "error";
-                d["message"] = "授权校验没有返回结果（退出码 " + p.ExitCode + "，结果文件 " + outFile + "）";
+                // Every returned dictionary has a status. A run that wrote no status line becomes
+                // "error", with the exit code and file path in the message.
+                if (!d.ContainsKey("status")) {
+                    d["status"] = "error";
+                    d["message"] = "授权校验没有返回结果（退出码 " + p.ExitCode + "，结果文件 " + outFile + "）";
+                }
             }
         } catch (Exception e) {
             // Reached when Process.Start or the file read throws, e.g. when node cannot be found.
@@ -356,7 +358,8 @@ class Launcher {
                 Pause();
                 return 5;
             }
-            // 本机有系统 Node，放行（NodeExe() 会自动用系统里的）
+            // 本机有系统 Node，放行（NodeExe() 会自动用系统里的，并填好 _nodeNote）
+            NodeExe();
             Console.WriteLine("");
             Console.WriteLine("  [提示] " + NodeNote());
             Console.WriteLine("  → 已自动改用系统里的 Node 启动（" + OnPath("node") + "）");
@@ -423,9 +426,10 @@ class Launcher {
         // output appears in the same window.
         p2.FileName = NodeExe();
         string rest2 = "";
-        // Forwarded arguments are each added after one space and without quoting, e.g. ["a","b"]
-        // gives " a b".
-        foreach (string a in rest) rest2 += " " + a;
+        // Forwarded arguments are each added after one space and quoted, with their quotes and the
+        // backslashes before a quote or at the end escaped, so that an argument such as a folder
+        // path with spaces arrives whole, e.g. ["a b","c"] gives " "a b" "c"".
+        foreach (string a in rest) rest2 += " \"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         p2.Arguments = "\"" + Path.Combine(Dir(), "tools\\launch.js") + "\"" + rest2;
         p2.WorkingDirectory = Dir();
         p2.UseShellExecute = false;
