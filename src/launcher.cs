@@ -163,7 +163,7 @@ class Launcher {
         return string.Join("\r\n", L);
     }
 
-    // 安装包自带的 runtime\node.exe 架构不对，而且本机没装可用的 Node
+    // 安装包不自带 runtime\node.exe，而且本机没装可用的 Node
     internal static string NoRuntimeGuide() {
         // Console text for when runtime\node.exe is absent and no node is on PATH. Only the system
         // architecture is filled in.
