@@ -421,21 +421,21 @@ class Launcher {
         Console.WriteLine("");
 
         // 启动服务（用本地 Node 直接跑，不再经过 cmd 管道）
-        ProcessStartInfo p2 = new ProcessStartInfo();
+        ProcessStartInfo psi = new ProcessStartInfo();
         // UseShellExecute false without CreateNoWindow lets launch.js share this console, so its
         // output appears in the same window.
-        p2.FileName = NodeExe();
-        string rest2 = "";
+        psi.FileName = NodeExe();
+        string forwarded = "";
         // Forwarded arguments are each added after one space and quoted, with their quotes and the
         // backslashes before a quote or at the end escaped, so that an argument such as a folder
         // path with spaces arrives whole, e.g. ["a b","c"] gives " "a b" "c"".
-        foreach (string a in rest) rest2 += " \"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
-        p2.Arguments = "\"" + Path.Combine(Dir(), "tools\\launch.js") + "\"" + rest2;
-        p2.WorkingDirectory = Dir();
-        p2.UseShellExecute = false;
-        Log("准备启动服务：" + p2.FileName + " " + p2.Arguments);
+        foreach (string a in rest) forwarded += " \"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
+        psi.Arguments = "\"" + Path.Combine(Dir(), "tools\\launch.js") + "\"" + forwarded;
+        psi.WorkingDirectory = Dir();
+        psi.UseShellExecute = false;
+        Log("准备启动服务：" + psi.FileName + " " + psi.Arguments);
         try {
-            Process p = Process.Start(p2);
+            Process p = Process.Start(psi);
             Log("服务已启动 pid=" + p.Id);
             // The launcher stays alive for as long as the service runs and returns its exit code.
             // A non-zero code starts launch.js again with --doctor and waits for it before Pause.
@@ -446,10 +446,10 @@ class Launcher {
                 Console.WriteLine("");
                 Console.WriteLine("  启动没有成功（退出码 " + code + "）。正在自动体检，请把下面的结果截图发给我们：");
                 Console.WriteLine("");
-                Process p3 = Process.Start(new ProcessStartInfo(NodeExe(), "\"" + Path.Combine(Dir(), "tools\\launch.js") + "\" --doctor") {
+                Process doctor = Process.Start(new ProcessStartInfo(NodeExe(), "\"" + Path.Combine(Dir(), "tools\\launch.js") + "\" --doctor") {
                     WorkingDirectory = Dir(), UseShellExecute = false
                 });
-                p3.WaitForExit();
+                doctor.WaitForExit();
                 Console.WriteLine("");
                 Pause();
             }
