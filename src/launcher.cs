@@ -221,7 +221,7 @@ class Launcher {
             if (string.IsNullOrEmpty(c)) continue;
             try {
                 Directory.CreateDirectory(c);
-                string tf = Path.Combine(c, "w-" + System.Guid.NewGuid().ToString("N") + ".tmp");
+                string tf = Path.Combine(c, "w-" + Guid.NewGuid().ToString("N") + ".tmp");
                 File.WriteAllText(tf, "x", Encoding.UTF8);
                 File.Delete(tf);
                 return c;
@@ -234,7 +234,7 @@ class Launcher {
         Dictionary<string, string> d = new Dictionary<string, string>();
         // A new GUID name per call keeps the status, request and activate runs from reading each
         // other's results. The file is deleted in finally whatever happens.
-        string outFile = Path.Combine(WritableTempDir(), "gms-lic-" + System.Guid.NewGuid().ToString("N") + ".txt");
+        string outFile = Path.Combine(WritableTempDir(), "gms-lic-" + Guid.NewGuid().ToString("N") + ".txt");
         try {
             // The script gets the caller's arguments plus --out and the quoted file path, and is
             // expected to write key=value lines there.
@@ -379,7 +379,7 @@ class Launcher {
         // sets a status, "error" here means the script could not run or gave no result.
         Dictionary<string, string> info = RunNode("\"" + licJs + "\" status");
         string status = Get(info, "status");
-        Log("授权校验：" + string.Join(",", new List<string>(info.Keys).ToArray()) + " → " + status + " / " + Get(info, "message"));
+        Log("授权校验：" + string.Join(",", info.Keys) + " → " + status + " / " + Get(info, "message"));
 
         // Any status other than exactly "activated", such as "error", "expired" or "invalid",
         // leads to the dialog.
